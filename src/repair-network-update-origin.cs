@@ -142,7 +142,7 @@ internal class FixUpdateOrigin {
         try {
             if (MessageBox.Show("Corriger le bouton Rechercher une mise à jour ?\n\nTerminez les saisies. Le serveur RenraRex sera redémarré. Vos données, documents, identifiants et licence seront conservés.", "RenraRex — Recherche des mises à jour", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK)
                 return;
-            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RenraRex Native");
+            string root = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RenraRex Native"));
             string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RenraRex");
             bool changed = NativeOriginRepair.Apply(root, data, Stop, Start);
             MessageBox.Show(changed ? "La correction est appliquée. Attendez le démarrage de RenraRex, puis cliquez à nouveau sur Rechercher une mise à jour." : "La correction est déjà présente. Rechargez la page de RenraRex.", "RenraRex", MessageBoxButtons.OK, MessageBoxIcon.Information);
