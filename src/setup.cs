@@ -53,15 +53,15 @@ internal class NativeInstallPolicy
                 throw new Exception("Des données sont présentes mais leur configuration manque. Elles sont conservées ; contactez l’assistance.");
             return false;
         }
-        var c = Read(state);
+        var config = Read(state);
         // The port must lie in 1024–65535 and format must be 1. For example, 8080 passes and 80
         // throws.
-        int port = Convert.ToInt32(c["port"]);
-        if (port < 1024 || port > 65535 || Convert.ToInt32(c["format"]) != 1)
+        int port = Convert.ToInt32(config["port"]);
+        if (port < 1024 || port > 65535 || Convert.ToInt32(config["format"]) != 1)
             throw new Exception("La configuration existante n’est pas compatible. Les données sont conservées.");
         // Each of these four keys must exist with a non-blank value.
         foreach (string key in new[] { "db_password", "redis_password", "secret_key", "installation_id" }) {
-            if (!c.ContainsKey(key) || string.IsNullOrWhiteSpace(c[key].ToString()))
+            if (!config.ContainsKey(key) || string.IsNullOrWhiteSpace(config[key].ToString()))
                 throw new Exception("La configuration existante est incomplète. Les données sont conservées.");
         }
         // The trimmed PG_VERSION must read exactly 16, and the baseline-imported marker must
@@ -78,7 +78,7 @@ internal class NativeInstallPolicy
             throw new Exception("Cette entreprise correspond à une autre version. Les données sont conservées ; contactez l’assistance.");
         string identity = Path.Combine(data, "license", "installation.json");
         // The installation_id in the license folder must equal the one in native.json.
-        if (!File.Exists(identity) || Read(identity)["installation_id"].ToString() != c["installation_id"].ToString())
+        if (!File.Exists(identity) || Read(identity)["installation_id"].ToString() != config["installation_id"].ToString())
             throw new Exception("L’identité de l’installation ne correspond pas. Les données sont conservées.");
         return true;
     }
