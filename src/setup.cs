@@ -15,11 +15,8 @@ using System.Net.Sockets;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 using System.Web.Script.Serialization;
-using System.ServiceProcess;
 
 internal class NativeInstallPolicy
 {
